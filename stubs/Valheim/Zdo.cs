@@ -141,9 +141,10 @@ public sealed class ZDOMan
 
     void Remove(ZDO zdo, ZNetPeer from)
     {
-        if (!m_objects.Remove(zdo.m_uid)) return;
+        if (GetZDO(zdo.m_uid) != zdo) return;
         var net = ZNet.instance;
         if (net && net.IsServer()) m_onZDODestroyed?.Invoke(zdo);
+        m_objects.Remove(zdo.m_uid);
         if (net) foreach (var peer in net.GetPeers()) if (peer != from) peer.SendDestroy(zdo.m_uid);
     }
 
