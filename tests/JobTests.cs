@@ -93,11 +93,7 @@ namespace WhySleepAlone.Tests
         {
             using (var game = new TestGame())
             {
-                var owner = game.Join(501, "Bjorn");
-                var bed = game.Build();
-                owner.Claim(bed);
-                owner.Request("invite", bed);
-                game.Use();
+                var bed = game.JoinedBed(out var owner);
                 Assert.Equal(game.MyId, game.LinkOf(bed).B);
                 game.Use(alt: true);
                 Assert.Equal(game.Plugin.Messages.Get("unlinked"), Center(game));
@@ -117,11 +113,7 @@ namespace WhySleepAlone.Tests
         {
             using (var game = new TestGame())
             {
-                var owner = game.Join(501, "Bjorn");
-                var bed = game.Build();
-                owner.Claim(bed);
-                owner.Request("invite", bed);
-                game.Use();
+                var bed = game.JoinedBed(out var owner);
                 Assert.False(bed.IsCurrent());
                 game.Use();
                 Assert.Equal(game.Plugin.Messages.Get("selected"), Center(game));
@@ -140,12 +132,11 @@ namespace WhySleepAlone.Tests
         {
             using (var game = new TestGame("[Status Effect]\nDurationSeconds = 1200\nHealthRegenMultiplier = 1.5\n"))
             {
-                var bed = game.ClaimedBed(open: true);
-                var partner = game.Join(502, "Bjorn");
-                Assert.Equal("linked", partner.Request("join", bed).Message);
+                var bed = game.SharedBed(out var partner);
                 EnvMan.instance.SetNight();
                 game.Use();
                 Assert.True(Vector3.Distance(bed.GetSpawnPoint() + new Vector3(-0.45f, 0, 0), game.Me.transform.position) < 0.01f);
+                game.Run(5);
                 Assert.Equal("sleep", partner.Request("sleep", bed).Message);
                 partner.Character.Set(ZDOVars.s_inBed, true);
                 game.Run(6);
@@ -159,13 +150,28 @@ namespace WhySleepAlone.Tests
         }
 
         [Fact]
+        public void RewardIsDeliveredAgainOnReconnectAndCancelledByDeath()
+        {
+            using (var game = new TestGame())
+            {
+                var bed = game.SharedBed(out var partner);
+                game.SleepTogether(bed, partner);
+                ZNet.instance.Disconnect(partner.Peer);
+                var again = game.Join(502, "Bjorn");
+                Assert.Equal("restore", again.Received.Single(x => x.Kind == "reward").Action);
+                again.Character.Set(ZDOVars.s_dead, true);
+                game.Run(0.5f);
+                ZNet.instance.Disconnect(again.Peer);
+                Assert.DoesNotContain(game.Join(502, "Bjorn").Received, x => x.Kind == "reward");
+            }
+        }
+
+        [Fact]
         public void SharedDreamComesFromTheTonesSpanishTexts()
         {
             using (var game = new TestGame("[Text]\nSharedSleepTone = Romantic\n", language: "Spanish"))
             {
-                var bed = game.ClaimedBed(open: true);
-                var partner = game.Join(502, "Bjorn");
-                partner.Request("join", bed);
+                var bed = game.SharedBed(out var partner);
                 UnityEngine.Random.InitState(3);
                 game.SleepTogether(bed, partner);
                 var dream = game.Said.Split('\n').Single(l => l.StartsWith("[Dream]")).Substring(8).TrimEnd('\r');
@@ -178,9 +184,7 @@ namespace WhySleepAlone.Tests
         {
             using (var game = new TestGame("[Text]\nSharedSleepTone = Bawdy\n"))
             {
-                var bed = game.ClaimedBed(open: true);
-                var partner = game.Join(502, "Bjorn");
-                partner.Request("join", bed);
+                var bed = game.SharedBed(out var partner);
                 game.SleepTogether(bed, partner);
                 var wake = game.Said.Split('\n').Single(l => l.StartsWith("[TopLeft]")).Substring(10).TrimEnd('\r');
                 Assert.Contains(wake, Texts("en", "wake.Bawdy Mild."));
@@ -215,10 +219,7 @@ namespace WhySleepAlone.Tests
                 Assert.Contains("[$KEY_AltPlace] " + m.Get("closeinvite"), bed.GetHoverText());
                 var partner = game.Join(502, "Bjorn");
                 partner.Request("join", bed);
-                EnvMan.instance.SetNight();
-                partner.Request("sleep", bed);
-                partner.Character.Set(ZDOVars.s_inBed, true);
-                game.Run(0.5f);
+                partner.LieDown(bed);
                 var hover = bed.GetHoverText();
                 Assert.Contains("[$KEY_AltPlace] " + m.Get("unlinkpair"), hover);
                 Assert.Contains("[$KEY_Use] " + m.Get("sleepaction"), hover);
@@ -274,16 +275,10 @@ namespace WhySleepAlone.Tests
         {
             using (var game = new TestGame())
             {
-                var bed = game.ClaimedBed(open: true);
-                ZNetScene.instance.Destroy(bed.gameObject);
+                ZNetScene.instance.Destroy(game.ClaimedBed(open: true).gameObject);
                 Assert.Empty(game.Plugin.Network.Snapshot.Links);
-                bed = game.ClaimedBed(open: true);
-                var partner = game.Join(502, "Bjorn");
-                partner.Request("join", bed);
-                EnvMan.instance.SetNight();
-                partner.Request("sleep", bed);
-                partner.Character.Set(ZDOVars.s_inBed, true);
-                game.Run(0.5f);
+                var bed = game.SharedBed(out var partner);
+                partner.LieDown(bed);
                 var key = game.LinkOf(bed).Key;
                 Assert.Equal(1, game.Plugin.Network.Occupancy(key));
                 ZNet.instance.Disconnect(partner.Peer);

@@ -61,6 +61,26 @@ namespace WhySleepAlone.Tests
             return bed;
         }
 
+        // The local player's open Dragon Bed with Bjorn linked to it.
+        public Bed SharedBed(out Remote partner)
+        {
+            var bed = ClaimedBed(open: true);
+            partner = Join(502, "Bjorn");
+            Assert.Equal("linked", partner.Request("join", bed).Message);
+            return bed;
+        }
+
+        // Bjorn's open Dragon Bed, which the local player joins with Use.
+        public Bed JoinedBed(out Remote owner)
+        {
+            owner = Join(501, "Bjorn");
+            var bed = Build();
+            owner.Claim(bed);
+            owner.Request("invite", bed);
+            Use();
+            return bed;
+        }
+
         public void Use(bool alt = false) { Me.Interact(Me.GetHoverObject(), false, alt); Run(0.2f); }
         public void Press(KeyCode key) { Input.Press(key); Run(0.2f); }
 
@@ -72,8 +92,7 @@ namespace WhySleepAlone.Tests
             EnvMan.instance.SetNight();
             Me.SetHoverObject(bed.gameObject);
             Use();
-            Assert.Equal("sleep", partner.Request("sleep", bed).Message);
-            partner.Character.Set(ZDOVars.s_inBed, true);
+            partner.LieDown(bed);
             Run(6);
         }
 
@@ -121,6 +140,15 @@ namespace WhySleepAlone.Tests
             Send(new Packet { Kind = "request", Action = action, Request = request == 0 ? ++_request : request, User = id.UserID, Id = id.ID, X = spawn.x, Y = spawn.y, Z = spawn.z });
             _game.Run(run);
             return Received.LastOrDefault(x => x.Kind == "reply");
+        }
+
+        // Reserves a place in the linked bed at night and lies down in it.
+        public void LieDown(Bed bed)
+        {
+            EnvMan.instance.SetNight();
+            Assert.Equal("sleep", Request("sleep", bed).Message);
+            Character.Set(ZDOVars.s_inBed, true);
+            _game.Run(0.5f);
         }
 
         // Makes this player the owner of bed, as claiming it on their client does.
