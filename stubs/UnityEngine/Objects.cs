@@ -123,10 +123,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -174,7 +171,7 @@ namespace UnityEngine
             Time.Advance(dt);
             foreach (var b in s_behaviours.ToArray())
             {
-                if (!b || !b.enabled || !b.gameObject.activeSelf) continue;
+                if (!b || !b.gameObject.activeSelf) continue;
                 Call(b, "Update");
                 foreach (var routine in b.m_coroutines.ToArray())
                     if (b && b.m_wakeAt[routine] <= Time.time) Advance(b, routine);
@@ -201,8 +198,7 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float realtimeSinceStartup { get { return time; } }
-        public static int frameCount { get; private set; }
-        internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
+        internal static void Advance(float dt) { deltaTime = dt; time += dt; }
     }
 
     public static class Input

@@ -31,7 +31,7 @@ public sealed class Player : Humanoid
 {
     public static Player m_localPlayer;
     Transform m_attachPoint;
-    bool m_attachedToBed, m_sleeping;
+    bool m_sleeping;
     GameObject m_hovering;
     public int m_comfort;
 
@@ -45,12 +45,10 @@ public sealed class Player : Humanoid
         m_seman.Update(Time.deltaTime);
     }
 
-    public long GetPlayerID() { return m_nview.GetZDO().GetLong(ZDOVars.s_playerID); }
     public string GetPlayerName() { return m_nview.GetZDO().GetString(ZDOVars.s_playerName); }
     public int GetComfortLevel() { return m_comfort; }
     public GameObject GetHoverObject() { return m_hovering; }
     public void SetHoverObject(GameObject go) { m_hovering = go; }
-    public bool IsAttached() { return m_attachPoint; }
     public bool InBed() { return m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inBed); }
     public bool IsSleeping() { return m_sleeping; }
 
@@ -63,7 +61,7 @@ public sealed class Player : Humanoid
 
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset)
     {
-        m_attachPoint = attachPoint; m_attachedToBed = isBed;
+        m_attachPoint = attachPoint;
         transform.position = attachPoint.position;
         m_nview.GetZDO().Set(ZDOVars.s_inBed, isBed);
     }
@@ -73,7 +71,7 @@ public sealed class Player : Humanoid
     {
         if (m_sleeping || !m_attachPoint) return;
         transform.position = m_attachPoint.position + new Vector3(0, 0.5f, 0);
-        m_attachPoint = null; m_attachedToBed = false;
+        m_attachPoint = null;
         m_nview.GetZDO().Set(ZDOVars.s_inBed, false);
     }
 

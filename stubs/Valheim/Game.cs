@@ -239,7 +239,9 @@ public sealed class SleepText : MonoBehaviour
 public sealed class CinematicsManager : MonoBehaviour
 {
     public static CinematicsManager s_instance;
+#pragma warning disable CS0414 // read by the plug-in through reflection
     static string m_dreamCinematic = "";
+#pragma warning restore CS0414
 
     void Awake() { s_instance = this; m_dreamCinematic = ""; }
     public static bool IsStartedPlaying() { return false; }

@@ -101,7 +101,6 @@ public sealed class ZNet : MonoBehaviour
 
     public static long GetUID() { return s_uid; }
     public bool IsServer() { return m_role != Role.Client; }
-    public bool IsDedicated() { return m_role == Role.Server; }
     public World GetWorld() { return m_world; }
     public long GetWorldUID() { return m_world == null ? 0 : m_world.m_uid; }
     public List<ZNetPeer> GetPeers() { return m_peers; }

@@ -67,7 +67,6 @@ public sealed class ZDO
 
     public long GetOwner() { return _owner; }
     public void SetOwner(long uid) { if (_owner != uid) { _owner = uid; Changed(); } }
-    public bool IsOwner() { return _owner == ZDOMan.GetSessionID(); }
     public int GetPrefab() { return _prefab; }
     public void SetPrefab(int prefab) { _prefab = prefab; Changed(); }
     public Vector3 GetPosition() { return _position; }
@@ -124,7 +123,6 @@ public sealed class ZDOMan
     public Action<ZDO> m_onZDODestroyed;
 
     public ZDOMan(long session) { _session = session; instance = this; }
-    public static long GetSessionID() { return instance == null ? 0 : instance._session; }
 
     public ZDO CreateNewZDO(Vector3 position, int prefab)
     {
@@ -183,7 +181,6 @@ public sealed class ZNetView : MonoBehaviour
     void Awake() { m_zdo = m_initZDO; m_initZDO = null; }
     public ZDO GetZDO() { return m_zdo; }
     public bool IsValid() { return m_zdo != null && ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_zdo.m_uid) == m_zdo; }
-    public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
 }
 
 public sealed class ZNetScene : MonoBehaviour
@@ -222,7 +219,6 @@ public sealed class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) { return _prefabs.TryGetValue(hash, out var go) ? go : null; }
     public GameObject GetPrefab(string name) { return GetPrefab(name.GetStableHashCode()); }
-    public IEnumerable<string> GetPrefabNames() { return _prefabs.Values.Select(x => x.name); }
 
     // Makes a live instance: for a new object (zdo null) a new ZDO is made at the given place.
     public GameObject Spawn(string prefab, Vector3 position, Quaternion rotation, ZDO zdo = null)
