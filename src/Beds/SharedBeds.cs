@@ -65,6 +65,12 @@ namespace WhySleepAlone.Beds
             Network.Request(packet);
         }
 
+        private static Bed LoadedBed(ZDOID id)
+        {
+            var instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null;
+            return instance ? instance.GetComponent<Bed>() : null;
+        }
+
         private void WriteSpawn(Vector3 point)
         {
             _writing = true;
@@ -126,8 +132,7 @@ namespace WhySleepAlone.Beds
             var sent = _pending;
             _pending = null;
             var id = new ZDOID(sent.User, sent.Id);
-            var instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null;
-            var bed = instance ? instance.GetComponent<Bed>() : null;
+            var bed = LoadedBed(id);
             if (reply.Message == "sleep" && bed) LieDown(bed, id);
             else if (reply.Message == "selected" && bed)
             {
@@ -248,9 +253,8 @@ namespace WhySleepAlone.Beds
         internal Bed ResolveLinkedBed(Bed bed)
         {
             var link = Synchronized ? Network.LinkForPlayer(SharedNetwork.LocalId()) : null;
-            if (link == null || link.User == 0 || !ZNetScene.instance) return bed;
-            var instance = ZNetScene.instance.FindInstance(new ZDOID(link.User, link.Id));
-            var linked = instance ? instance.GetComponent<Bed>() : null;
+            if (link == null || link.User == 0) return bed;
+            var linked = LoadedBed(new ZDOID(link.User, link.Id));
             return linked && AtSpawn(linked) ? linked : bed;
         }
 

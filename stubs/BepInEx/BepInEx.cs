@@ -34,12 +34,10 @@ namespace BepInEx
             var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (info == null)
                 throw new InvalidOperationException(GetType().FullName + " lacks a [BepInPlugin] attribute.");
-            Info = info;
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
             Logger = new ManualLogSource(info.Name);
         }
 
-        public BepInPlugin Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }

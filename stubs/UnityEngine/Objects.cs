@@ -127,12 +127,10 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<IEnumerator> m_coroutines = new List<IEnumerator>();
         internal readonly Dictionary<IEnumerator, float> m_wakeAt = new Dictionary<IEnumerator, float>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            m_coroutines.Add(routine);
             m_wakeAt[routine] = 0;
             Loop.Advance(this, routine);
             return new Coroutine();
@@ -173,7 +171,7 @@ namespace UnityEngine
             {
                 if (!b || !b.gameObject.activeSelf) continue;
                 Call(b, "Update");
-                foreach (var routine in b.m_coroutines.ToArray())
+                foreach (var routine in b.m_wakeAt.Keys.ToArray())
                     if (b && b.m_wakeAt[routine] <= Time.time) Advance(b, routine);
             }
             Input.EndFrame();
@@ -181,7 +179,7 @@ namespace UnityEngine
 
         internal static void Advance(MonoBehaviour b, IEnumerator routine)
         {
-            if (!routine.MoveNext()) { b.m_coroutines.Remove(routine); b.m_wakeAt.Remove(routine); return; }
+            if (!routine.MoveNext()) { b.m_wakeAt.Remove(routine); return; }
             b.m_wakeAt[routine] = routine.Current is WaitForSeconds w ? Time.time + w.m_seconds : 0;
         }
 

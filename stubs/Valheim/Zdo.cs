@@ -33,13 +33,11 @@ public static class ZDOVars
 
 public static class ZDOExtraData
 {
-    public enum Type { Float, Vec3, Long, String }
+    public enum Type { Long }
 
     public static List<ZDOID> GetAllZDOIDsWithHash(Type type, int hash)
     {
-        return ZDOMan.instance.m_objects.Values.Where(z =>
-            type == Type.Long ? z.m_longs.ContainsKey(hash) : type == Type.String ? z.m_strings.ContainsKey(hash) :
-            type == Type.Float ? z.m_floats.ContainsKey(hash) : z.m_vecs.ContainsKey(hash)).Select(z => z.m_uid).ToList();
+        return ZDOMan.instance.m_objects.Values.Where(z => z.m_longs.ContainsKey(hash)).Select(z => z.m_uid).ToList();
     }
 }
 

@@ -94,9 +94,6 @@ namespace BepInEx.Configuration
             _value = Clamp(value);
         }
 
-        /// <summary>Raised after Value changes (the file's SettingChanged follows).</summary>
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -105,7 +102,7 @@ namespace BepInEx.Configuration
                 value = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                ConfigFile.OnSettingChanged(this, SettingChanged);
+                ConfigFile.OnSettingChanged(this);
             }
         }
 

@@ -80,9 +80,8 @@ namespace BepInEx.Configuration
             Safe(() => ConfigReloaded?.Invoke(this, EventArgs.Empty));
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry, EventHandler entryHandler)
+        internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            Safe(() => entryHandler?.Invoke(entry, EventArgs.Empty));
             Safe(() => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry)));
             if (!_reloading) Save();
         }

@@ -29,8 +29,6 @@ namespace BepInEx.Configuration
         public override string ToString() =>
             MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Concat(new[] { MainKey }).Select(k => k.ToString()));
 
-        public string Serialize() => ToString();
-
         /// <summary>Parses the ToString form; unknown key names give Empty.</summary>
         public static KeyboardShortcut Deserialize(string text)
         {
