@@ -146,6 +146,11 @@ namespace WhySleepAlone.Tests
                 var reward = partner.Received.Single(x => x.Kind == "reward");
                 Assert.Equal(1.5f, reward.Health);
                 Assert.InRange(reward.Remaining, 1190, 1200);
+                // A seat that lapsed while its pulses were held up comes back with the next pulse from the bed.
+                partner.LieDown(bed);
+                game.Run(4.5f);
+                partner.Request("pulse", bed);
+                Assert.Equal(1, game.Plugin.Network.Occupancy(game.LinkOf(bed).Key));
             }
         }
 

@@ -453,7 +453,7 @@ namespace WhySleepAlone.Network
                 Reply(peer != null ? peer.m_rpc : null, new Packet { Kind = "reply", Request = p.Request, User = p.User, Id = p.Id, Message = "invalid" }); return;
             }
             if (link != null && current != 0 && link.A != current) { Server.Remove(key); Commit(); link = null; }
-            if (p.Action == "pulse") { _lastPulse[player] = Now; if (character.GetBool(ZDOVars.s_inBed, false)) Server.Confirm(player, key, Now); return; }
+            if (p.Action == "pulse") { _lastPulse[player] = Now; if (character.GetBool(ZDOVars.s_inBed, false) && Server.Reserve(key, player, Now)) Server.Confirm(player, key, Now); return; }
             var message = "invalid";
             if (p.Action == "invite" && current == player)
             {
