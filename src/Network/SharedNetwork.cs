@@ -374,9 +374,9 @@ namespace WhySleepAlone.Network
             var character = peer != null ? peer.m_characterID : Player.m_localPlayer ? Player.m_localPlayer.GetZDOID() : ZDOID.None;
             var zdo = ZDOMan.instance.GetZDO(character);
             if (zdo == null) return null;
-            var network = peer != null ? peer.m_uid : ZNet.GetUID();
+            var connection = peer != null ? peer.m_uid : ZNet.GetUID();
             var playerProfile = peer != null ? 0 : LocalId();
-            id = CharacterIdentity.Resolve(network, zdo.GetOwner(), zdo.GetLong(ZDOVars.s_playerID, 0), playerProfile);
+            id = CharacterIdentity.Resolve(connection, zdo.GetOwner(), zdo.GetLong(ZDOVars.s_playerID, 0), playerProfile);
             if (id == 0) return null;
             if (peer != null) _peerPlayers[peer.m_rpc] = id;
             return zdo;
@@ -519,8 +519,8 @@ namespace WhySleepAlone.Network
                 var peer=_net.GetPeers().FirstOrDefault(x=>PeerPlayer(x)==receipt.Player);
                 if(peer!=null || receipt.Player==LocalId()){
                     long actor;
-                    var dead=Character(peer,out actor);
-                    if(dead!=null && dead.GetBool(ZDOVars.s_dead,false)){receipt.Expires=0;cancelledGrant=true;}
+                    var character=Character(peer,out actor);
+                    if(character!=null && character.GetBool(ZDOVars.s_dead,false)){receipt.Expires=0;cancelledGrant=true;}
                 }
             }
             if(cancelledGrant) Commit();
