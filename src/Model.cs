@@ -235,7 +235,7 @@ namespace WhySleepAlone.Model
         private readonly int _capacity; private readonly Queue<string> _recent=new Queue<string>();
         public DreamHistory(int capacity){_capacity=Math.Max(0,capacity);}
         public bool Contains(string key){return _recent.Contains(key);}
-        public string Pick(System.Collections.Generic.IReadOnlyList<string> keys,Func<int,int> random,bool avoidRepeat)
+        public string Pick(IReadOnlyList<string> keys,Func<int,int> random,bool avoidRepeat)
         {
             if(keys.Count==0)return"";int fresh=0;
             for(int i=0;i<keys.Count;i++)if(!avoidRepeat||!Contains(keys[i]))fresh++;
