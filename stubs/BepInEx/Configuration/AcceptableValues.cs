@@ -6,9 +6,6 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -17,7 +14,7 @@ namespace BepInEx.Configuration
     /// <summary>Only the listed values are allowed; anything else becomes the first one.</summary>
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null || acceptableValues.Length == 0)
                 throw new ArgumentException("At least one acceptable value is required.", nameof(acceptableValues));
@@ -35,7 +32,7 @@ namespace BepInEx.Configuration
     /// <summary>Values are clamped into [MinValue, MaxValue].</summary>
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue.CompareTo(maxValue) > 0)
                 throw new ArgumentException("minValue must not be greater than maxValue.", nameof(minValue));
