@@ -141,7 +141,7 @@ namespace WhySleepAlone.Tests
                 partner.Character.Set(ZDOVars.s_inBed, true);
                 game.Run(6);
                 var effect = (SE_Stats)game.Me.GetSEMan().GetStatusEffect(Satisfied);
-                Assert.InRange(effect.GetRemaningTime(), 1190, 1200);
+                Assert.InRange(effect.GetRemainingTime(), 1190, 1200);
                 Assert.Equal(1.5f, effect.m_healthRegenMultiplier);
                 var reward = partner.Received.Single(x => x.Kind == "reward");
                 Assert.Equal(1.5f, reward.Health);

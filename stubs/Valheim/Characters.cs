@@ -128,7 +128,7 @@ public class StatusEffect : ScriptableObject
     public float m_ttl, m_time;
     public int NameHash() { return name.GetStableHashCode(); }
     public void ResetTime() { m_time = 0; }
-    public float GetRemaningTime() { return m_ttl - m_time; }
+    public float GetRemainingTime() { return m_ttl - m_time; }
 }
 
 public class SE_Stats : StatusEffect

@@ -140,9 +140,9 @@ public sealed class Game : MonoBehaviour
 
     bool EverybodyIsTryingToSleep()
     {
-        int player = "Player".GetStableHashCode();
-        var all = ZDOMan.instance.GetAll().Where(z => z.GetPrefab() == player).ToList();
-        return all.Count > 0 && all.All(z => z.GetBool(ZDOVars.s_inBed));
+        int playerPrefab = "Player".GetStableHashCode();
+        var players = ZDOMan.instance.GetAll().Where(z => z.GetPrefab() == playerPrefab).ToList();
+        return players.Count > 0 && players.All(z => z.GetBool(ZDOVars.s_inBed));
     }
 
     internal void SleepStart()

@@ -159,9 +159,9 @@ public sealed class ZNet : MonoBehaviour
         peer.m_socket?.Close();
         Console.WriteLine("[Net] Peer " + peer.m_uid + " disconnected");
         if (!IsServer() || ZDOMan.instance == null) return;
-        int player = "Player".GetStableHashCode();
+        int playerPrefab = "Player".GetStableHashCode();
         foreach (var z in ZDOMan.instance.GetAll())
-            if (z.GetOwner() == peer.m_uid && z.GetPrefab() == player) ZDOMan.instance.DestroyZDO(z);
+            if (z.GetOwner() == peer.m_uid && z.GetPrefab() == playerPrefab) ZDOMan.instance.DestroyZDO(z);
     }
 
     void Handle(ZNetPeer peer, byte[] frame)
