@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WhySleepAlone.Tests
 {
-    // The rules that the jobs rest on.
+    // The model's rules, without the game.
     public class ModelTests
     {
         static Authority Linked(out Link link)
@@ -132,13 +132,13 @@ namespace WhySleepAlone.Tests
         [Fact]
         public void CustomTextKeepsKnownSectionsWithinLimitsAndWarnsOfTheRest()
         {
-            var bank = CustomTextBank.Parse("\uFEFFloose\n[dreams]\n# note\nA dream\nA dream\n[Other]\nlost\n[Wake]\nA wake\n" + new string('x', 4097));
+            var bank = CustomTextBank.Parse("\uFEFFloose\n[dreams]\n# note\nA dream\nA dream\n[Other]\nlost\n[Wake]\nA wake\n" + new string('x', CustomTextBank.MaxLineLength + 1));
             Assert.Equal("A dream", bank.Text[bank.Dreams.Single()]);
             Assert.Equal("A wake", bank.Text[bank.Wake.Single()]);
             Assert.StartsWith("Custom text limits exceeded", bank.Warning);
             Assert.Contains("outside", CustomTextBank.Parse("loose").Warning);
             Assert.Contains("Unknown", CustomTextBank.Parse("[Other]").Warning);
-            Assert.Equal(512, CustomTextBank.Parse("[Wake]\n" + string.Join("\n", Enumerable.Range(0, 600))).Wake.Length);
+            Assert.Equal(CustomTextBank.MaxEntries, CustomTextBank.Parse("[Wake]\n" + string.Join("\n", Enumerable.Range(0, 600))).Wake.Length);
             Assert.True(CustomTextBank.UseCustom("Custom", false, 99, 1));
             Assert.False(CustomTextBank.UseCustom("Custom", false, 0, 0));
             Assert.True(CustomTextBank.UseCustom("Mixed", true, 9, 1));

@@ -109,12 +109,12 @@ namespace WhySleepAlone.Tests
         readonly TestGame _game;
         public readonly ZNetPeer Peer;
         public readonly ZDO Character;
-        public readonly long Player;
+        public readonly long PlayerId;
         long _request;
 
         public Remote(TestGame game, long player, string name)
         {
-            _game = game; Player = player;
+            _game = game; PlayerId = player;
             Peer = new ZNetPeer(1000 + player);
             Character = ZDOMan.instance.CreateNewZDO(game.Me.transform.position, "Player".GetStableHashCode());
             Character.SetOwner(Peer.m_uid);
@@ -155,7 +155,7 @@ namespace WhySleepAlone.Tests
         public void Claim(Bed bed)
         {
             var zdo = bed.GetComponent<ZNetView>().GetZDO();
-            zdo.Set(ZDOVars.s_owner, Player);
+            zdo.Set(ZDOVars.s_owner, PlayerId);
             zdo.Set(ZDOVars.s_ownerName, Character.GetString(ZDOVars.s_playerName));
         }
     }

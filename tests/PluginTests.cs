@@ -1,16 +1,15 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
-using WhySleepAlone.Model;
+using WhySleepAlone.StatusEffects;
 using Xunit;
 
 namespace WhySleepAlone.Tests
 {
-    // One test a job, each through the plug-in as it joins the stand-in game.
-    public class JobTests
+    // Each test plays the plug-in as it joins the stand-in game.
+    public class PluginTests
     {
-        static readonly int Satisfied = "SE_Satisfied".GetStableHashCode();
+        static readonly int Satisfied = RewardService.EffectName.GetStableHashCode();
 
         static string[] Texts(string language, string prefix)
         {
@@ -177,7 +176,7 @@ namespace WhySleepAlone.Tests
             using (var game = new TestGame("[Text]\nSharedSleepTone = Romantic\n", language: "Spanish"))
             {
                 var bed = game.SharedBed(out var partner);
-                UnityEngine.Random.InitState(3);
+                Random.InitState(3);
                 game.SleepTogether(bed, partner);
                 var dream = game.Said.Split('\n').Single(l => l.StartsWith("[Dream]")).Substring(8).TrimEnd('\r');
                 Assert.Contains(dream, Texts("es", "sleep.Romantic."));
